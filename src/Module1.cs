@@ -21,352 +21,299 @@ internal partial class Module1 {
     public static extern unsafe void* EncodePointer(void* _Ptr);
 
     [DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void free(void* p0);
 
     [DllImport("ole32.dll", EntryPoint = "GetErrorInfo", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int GetErrorInfo(uint p0, IErrorInfo** p1);
 
     [DllImport("ole32.dll", EntryPoint = "CLSIDFromProgID", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int CLSIDFromProgID(char* p0, _GUID* p1);
 
     [DllImport("KERNELBASE.dll", EntryPoint = "FormatMessageA", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe uint FormatMessageA(uint p0, void* p1, uint p2, uint p3, sbyte* p4, uint p5, sbyte** p6);
 
     [DllImport("KERNELBASE.dll", EntryPoint = "MultiByteToWideChar", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int MultiByteToWideChar(uint p0, uint p1, sbyte* p2, int p3, char* p4, int p5);
 
     [DllImport("vcruntime140.dll", EntryPoint = "_mbstrlen", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe uint _mbstrlen(sbyte* p0);
 
     [DllImport("KERNELBASE.dll", EntryPoint = "LocalFree", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* LocalFree(void* p0);
 
     [DllImport("ucrtbase.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* Malloc(uint p0);
 
     [DllImport("KERNELBASE.dll", EntryPoint = "wcsncpy_s", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int wcsncpy_s(char* p0, uint p1, char* p2, uint p3);
 
     [DllImport("vcruntime140.dll", EntryPoint = "_swab", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void _swab(sbyte* p0, sbyte* p1, int p2);
 
     [DllImport("KERNELBASE.dll", EntryPoint = "WideCharToMultiByte", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
 
     [DllImport("msvcp140.dll", EntryPoint = "__std_exception_destroy", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void __std_exception_destroy(__std_exception_data* p0);
 
     [DllImport("msvcp140.dll", EntryPoint = "__std_exception_copy", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void __std_exception_copy(__std_exception_data* p0, __std_exception_data* p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "??2@YAPAXI@Z", CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* @new(uint p0);
 
     [DllImport("ATL140.dll", EntryPoint = "CoUninitialize", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void CoUninitialize();
 
     [DllImport("ATL140.dll", EntryPoint = "CoInitializeEx", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int CoInitializeEx(void* p0, uint p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "??3@YAXPAXAAUthrow_needs_alignment_info@std@@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void DeleteAligned(void* p0, uint p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "??3@YAXPAX@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void delete(void* p0, uint p1);
 
     [DllImport("USER32.dll", EntryPoint = "LoadStringA", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int LoadStringA(HINSTANCE__* p0, uint p1, sbyte* p2, int p3);
 
     [DllImport("KERNEL32.dll", EntryPoint = "GetModuleHandleA", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe HINSTANCE__* GetModuleHandleA(sbyte* p0);
 
     [DllImport("vcruntime140.dll", EntryPoint = "memmove", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* memmove(void* p0, void* p1, uint p2);
 
     [DllImport("oleaut32.dll", EntryPoint = "#150", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void OleAutHelper150(sbyte* p0);
 
     [DllImport("OLEAUT32.dll", EntryPoint = "SysAllocStringLen", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe char* SysAllocStringLen(char* p0, uint p1);
 
     [DllImport("OLEAUT32.dll", EntryPoint = "SysStringLen", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe uint SysStringLen(char* p0);
 
     [DllImport("OLEAUT32.dll", EntryPoint = "SysReAllocStringLen", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int SysReAllocStringLen(char** p0, char* p1, uint p2);
 
     [DllImport("oleaut32.dll", EntryPoint = "#149", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void OleAutHelper149(sbyte* p0);
 
     [DllImport("ucrtbase.dll", EntryPoint = "_invalid_parameter_noinfo_noreturn", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _invalid_parameter_noinfo_noreturn();
 
     [DllImport("OLEAUT32.dll", EntryPoint = "SysAllocString", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe char* SysAllocString(char* p0);
 
     [DllImport("vcruntime140.dll", EntryPoint = "_CxxThrowException", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
 
     [DllImport("KERNEL32.dll", EntryPoint = "SetLastError", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void SetLastError(uint p0);
 
     [DllImport("ucrtbase.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void FreeBlock(void* p0);
 
     [DllImport("OLEAUT32.dll", EntryPoint = "SysFreeString", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void SysFreeString(char* p0);
 
     [DllImport("KERNEL32.dll", EntryPoint = "GetLastError", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern uint GetLastError();
 
     [DllImport("vcruntime140.dll", EntryPoint = "__CxxUnregisterExceptionObject", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__CxxQueryExceptionSize", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxQueryExceptionSize();
 
     [DllImport("vcruntime140.dll", EntryPoint = "__CxxDetectRethrow", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __CxxDetectRethrow(void* p0);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__CxxRegisterExceptionObject", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__CxxExceptionFilter", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
     [DllImport("vcruntime140.dll", EntryPoint = "_wcsnicmp", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int _wcsnicmp(char* p0, char* p1, uint p2);
 
     [DllImport("ucrtbase.dll", EntryPoint = "_wfullpath", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe char* _wfullpath(char* p0, char* p1, uint p2);
 
     [DllImport("SHLWAPI.dll", EntryPoint = "PathFileExistsA", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int PathFileExistsA(sbyte* p0);
 
     [DllImport("OLE32.dll", EntryPoint = "CoCreateInstance", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int CoCreateInstance(_GUID* p0, IUnknown* p1, uint p2, _GUID* p3, void** p4);
 
     [DllImport("KERNEL32.dll", EntryPoint = "LoadLibraryW", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe HINSTANCE__* LoadLibraryW(char* p0);
 
+    [DllImport("KERNEL32.dll", EntryPoint = "GetProcAddress", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe void* GetProcAddress(HINSTANCE__* p0, sbyte* p1);
+
     [DllImport("KERNELBASE.dll", EntryPoint = "FreeLibrary", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int FreeLibrary(HINSTANCE__* p0);
 
     [DllImport("KERNELBASE.dll", EntryPoint = "SetCurrentDirectoryA", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int SetCurrentDirectoryA(sbyte* p0);
 
     [DllImport("KERNELBASE.dll", EntryPoint = "GetCurrentDirectoryA", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe uint GetCurrentDirectoryA(uint p0, sbyte* p1);
 
     [DllImport("OLEAUT32.dll", EntryPoint = "VariantClear", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int VariantClear(tagVARIANT* p0);
 
     [DllImport("ntdll.dll", EntryPoint = "RtlEnterCriticalSection")]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int InitializeCriticalSectionEx(_RTL_CRITICAL_SECTION* p0, uint p1, uint p2);
 
     [DllImport("ATL140.dll", EntryPoint = "?_AtlInternalConnectionTerm@_ATL_FUNC_INFO@CAtlComModule@ATL@@INIAX@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe ATL.CAtlComModule* ConstructComModule(ATL.CAtlComModule* p0);
 
     [DllImport("ATL140.dll", EntryPoint = "?Init@CComModule@ATL@@INIAHPAUIObjectMap@2@PAUHINSTANCE__@@PAU_ATL_OBJMAP_ENTRY20@2@U_GUID@@PB_W@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void InitComModule(ATL.CAtlComModule* p0);
 
     [DllImport("ATL140.dll", EntryPoint = "?Term@CComModule@ATL@@INIAHXZ", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void TermComModule(ATL.CAtlComModule* p0);
 
     [DllImport("OLEAUT32.dll", EntryPoint = "VariantInit", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void VariantInit(tagVARIANT* p0);
 
     [DllImport("KERNEL32.dll", EntryPoint = "DeleteCriticalSection", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void DeleteCriticalSection(_RTL_CRITICAL_SECTION* p0);
 
     [DllImport("OLEAUT32.dll", EntryPoint = "SysStringByteLen", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe uint SysStringByteLen(char* p0);
 
     [DllImport("OLEAUT32.dll", EntryPoint = "SysAllocStringByteLen", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe char* SysAllocStringByteLen(sbyte* p0, uint p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__ExceptionPtrDestroy", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void __ExceptionPtrDestroy(void* p0);
 
     [DllImport("OLEAUT32.dll", EntryPoint = "VariantCopy", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int VariantCopy(tagVARIANT* p0, tagVARIANT* p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "??3@YAXPAX@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void delete(void* p0);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__ExceptionPtrCopy", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void __ExceptionPtrCopy(void* p0, void* p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "_com_issue_error", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _com_issue_error(int p0);
 
     [DllImport("USER32.dll", EntryPoint = "UnregisterClassA", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int UnregisterClassA(sbyte* p0, HINSTANCE__* p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "_getFiberPtrId", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* _getFiberPtrId();
 
     [DllImport("ucrtbase.dll", EntryPoint = "_cexit", CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _cexit();
 
     [DllImport("ucrtbase.dll", EntryPoint = "Sleep", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void Sleep(uint p0);
 
     [DllImport("ucrtbase.dll", EntryPoint = "abort", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void abort();
 
     [DllImport("ucrtbase.dll", EntryPoint = "__security_init_cookie", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __security_init_cookie();
 
     [DllImport("vcruntime140.dll", EntryPoint = "__FrameUnwindFilter", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__current_exception_context", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void** __current_exception_context();
 
     [DllImport("ucrtbase.dll", EntryPoint = "terminate", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void terminate();
 
     [DllImport("vcruntime140.dll", EntryPoint = "__current_exception", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void** __current_exception();
 
@@ -377,6 +324,7 @@ internal partial class Module1 {
         return b;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe uint AddRefEvent(CTaskBuildEvent* b)
     {
         // AddRef and Release return constants and count nothing. Releases from the engine never
@@ -384,69 +332,80 @@ internal partial class Module1 {
         return 2U;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe uint ReleaseEvent(CTaskBuildEvent* b)
     {
         return 1U;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe int NotifyStatus(CTaskBuildEvent* b, char* sMessage, short* pbCancel)
     {
         // The engine passes a pointer to one of the interfaces this object implements, not to the
         // object's start. The GC handle slot therefore sits at a different offset in each
-        // callback: 16 here, 12 for warnings and errors, 8 for output groups. These offsets must
-        // change together with the object layout.
-        ResolveMinoNex((TaskRef*)((nint)b + 16)).Note(sMessage);
+        // callback: 32 here, 24 for warnings and errors, 16 for output groups and 8 for path
+        // variables. These offsets must change together with the object layout.
+        ResolveMinoNex((TaskRef*)((nint)b + 32)).Note(sMessage);
         *pbCancel = 0;
         return 0;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe int SetProgressMax(CTaskBuildEvent* b, int lMax, short* pbCancel)
     {
         return 0;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe int StepProgress(CTaskBuildEvent* b, int lIncrement, short* pbCancel)
     {
         return 0;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe int CheckCancel(CTaskBuildEvent* b, short* pbCancel)
     {
         return 0;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe int GetExtension(CTaskBuildEvent* b, IDispatch** ppVal)
     {
         return 0;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe int NotifyWarning(CTaskBuildEvent* b, char* sMessage)
     {
         // Warnings are forwarded to the task log unchanged, and a success code is always returned.
-        ResolveMinoNex((TaskRef*)((nint)b + 12)).Warn(sMessage);
+        ResolveMinoNex((TaskRef*)((nint)b + 24)).Warn(sMessage);
         return 0;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe int NotifyError(CTaskBuildEvent* b, char* sMessage)
     {
         // Errors are logged but not turned into a failing HRESULT, so the engine keeps going and
         // decides the outcome itself.
-        ResolveMinoNex((TaskRef*)((nint)b + 12)).Error(sMessage);
+        ResolveMinoNex((TaskRef*)((nint)b + 24)).Error(sMessage);
         return 0;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe int NotifyTaggedMessage(CTaskBuildEvent* b, char* sMessage, tagVARIANT vTag, short* pbCancel)
     {
         *pbCancel = 0;
         return 0;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe int GetShowError(CTaskBuildEvent* b, short* vbShowError)
     {
         *vbShowError = 0;
         return 0;
     }
 
+    [UnmanagedCallersOnly]
     internal static unsafe int CountProjectOutputs(CTaskBuildEvent* b, char* sProject, char* sGroup, int* plCount)
     {
         // A null out pointer yields E_POINTER before any work is done.
@@ -454,7 +413,7 @@ internal partial class Module1 {
         {
             return -2147467261;
         }
-        TaskRef* task = (TaskRef*)((nint)b + 8);
+        TaskRef* task = (TaskRef*)((nint)b + 16);
         string text = new string(sGroup);
         string text2 = new string(sProject);
         List<ITaskItem> list = ResolveMinoNex(task).ResolveProjectOutputGroup(text2, text);
@@ -477,6 +436,91 @@ internal partial class Module1 {
         }
         *plCount = list.Count;
         return 0;
+    }
+
+    [UnmanagedCallersOnly]
+    internal static unsafe int GetProjectOutput(CTaskBuildEvent* b, char* sProject, char* sGroup, int lIndex, char** psFile)
+    {
+        // Output lIndex of the group that CountProjectOutputs counted, as a BSTR. A null out
+        // pointer yields E_POINTER; a group that cannot be resolved, or an index outside it,
+        // E_INVALIDARG.
+        if (psFile == null)
+        {
+            return -2147467261;
+        }
+        *psFile = null;
+        List<ITaskItem> list = ResolveMinoNex((TaskRef*)((nint)b + 16)).ResolveProjectOutputGroup(new string(sProject), new string(sGroup));
+        if (null == list || lIndex < 0 || lIndex >= list.Count)
+        {
+            return -2147024809;
+        }
+        // The file is the one validation checked: FinalOutputPath when that file exists, else
+        // FullPath.
+        string file = list[lIndex].GetMetadata("FinalOutputPath");
+        if (String.IsNullOrEmpty(file) || !System.IO.File.Exists(file))
+        {
+            file = list[lIndex].GetMetadata("FullPath");
+        }
+        fixed (char* ptr = file)
+        {
+            *psFile = SysAllocString(ptr);
+        }
+        return 0;
+    }
+
+    [UnmanagedCallersOnly]
+    internal static unsafe int GetPathVariable(CTaskBuildEvent* b, char* sPathVariable, char** psValue)
+    {
+        // The folder of one path variable, or every name for an empty one, as a BSTR. An unknown
+        // name succeeds with a null BSTR.
+        if (psValue == null)
+        {
+            return -2147467261;
+        }
+        string value = ResolveMinoNex((TaskRef*)((nint)b + 8)).GetPathVariable(new string(sPathVariable));
+        fixed (char* ptr = value)
+        {
+            *psValue = SysAllocString(ptr);
+        }
+        return 0;
+    }
+
+    [UnmanagedCallersOnly]
+    internal static unsafe int QueryInterface(CTaskBuildEvent* b, _GUID* riid, void** ppv)
+    {
+        // One function serves all four interfaces: the offset stored just before each vtable
+        // leads from the interface pointer back to the object's start. IUnknown is answered
+        // with IBuildEvent.
+        if (ppv == null)
+        {
+            return -2147467261;
+        }
+        nint top = (nint)b - *(nint*)(*(nint*)b - sizeof(nint));
+        void* result = null;
+        Guid iid = IUnknown.IID;
+        Guid iid2 = ISWIBuild.IBuildEvent.IID;
+        if (IsEqualGUID(riid, (_GUID*)&iid) != 0 || IsEqualGUID(riid, (_GUID*)&iid2) != 0)
+        {
+            result = AsInterface((ISWIBuild.IBuildEvent*)top);
+        }
+        iid = ISWIBuild.IBuildEvent2.IID;
+        if (IsEqualGUID(riid, (_GUID*)&iid) != 0)
+        {
+            result = AsInterface((ISWIBuild.IBuildEvent2*)(top + sizeof(nint)));
+        }
+        iid = ISWIBuild.IBuildProjectOutputGroup.IID;
+        if (IsEqualGUID(riid, (_GUID*)&iid) != 0)
+        {
+            result = AsInterface((ISWIBuild.IBuildProjectOutputGroup*)(top + 2 * sizeof(nint)));
+        }
+        iid = ISWIBuild.IBuildDataOverrides.IID;
+        if (IsEqualGUID(riid, (_GUID*)&iid) != 0)
+        {
+            result = AsInterface((ISWIBuild.IBuildDataOverrides*)(top + 3 * sizeof(nint)));
+        }
+        *ppv = result;
+        // E_NOINTERFACE for any other interface.
+        return result != null ? 0 : -2147467262;
     }
 
     internal static unsafe ISWIBuild.IBuildEvent* AsInterface(ISWIBuild.IBuildEvent* b)
@@ -656,10 +700,10 @@ internal partial class Module1 {
     [SecuritySafeCritical]
     internal static unsafe MinoNex.Tasks.MinoNex ResolveMinoNex(TaskRef* b)
     {
-        // The slot holds a GCHandle packed into 4 bytes. Every reader and writer (Resolve, Store,
-        // Free, Alloc) assumes 32-bit pointers, and the slot must have been filled by
+        // The slot holds a GCHandle in one pointer-sized field. Every reader and writer (Resolve,
+        // Store, Free, Alloc) uses that width, and the slot must have been filled by
         // AllocMinoNexHandle before any callback arrives.
-        GCHandle handle = (GCHandle)new IntPtr(*(int*)b);
+        GCHandle handle = (GCHandle)new IntPtr(*(nint*)b);
         return (MinoNex.Tasks.MinoNex)handle.Target;
     }
 
@@ -667,7 +711,7 @@ internal partial class Module1 {
     [DebuggerStepThrough]
     internal static unsafe TaskRef* StoreMinoNex(TaskRef* b, MinoNex.Tasks.MinoNex t)
     {
-        GCHandle handle = (GCHandle)new IntPtr(*(int*)b);
+        GCHandle handle = (GCHandle)new IntPtr(*(nint*)b);
         // This retargets the existing handle rather than allocating a new one, so the slot value
         // stays the same.
         handle.Target = t;
@@ -678,17 +722,17 @@ internal partial class Module1 {
     [SecurityCritical]
     internal static unsafe void FreeMinoNexHandle(TaskRef* b)
     {
-        GCHandle handle = (GCHandle)new IntPtr(*(int*)b);
+        GCHandle handle = (GCHandle)new IntPtr(*(nint*)b);
         // The slot is zeroed after freeing so that a second free or resolve sees 0 instead of a
         // released handle.
         handle.Free();
-        *(int*)b = 0;
+        *(nint*)b = 0;
     }
 
     internal static unsafe TaskRef* AllocMinoNexHandle(TaskRef* b, MinoNex.Tasks.MinoNex t)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(t);
-        *(int*)b = intPtr.ToInt32();
+        *(nint*)b = intPtr;
         return b;
     }
 
@@ -777,7 +821,7 @@ internal partial class Module1 {
 
     internal static unsafe ATL.BuildPtr* InitPointer(ATL.BuildPtr* b)
     {
-        *(int*)b = 0;
+        *(nint*)b = 0;
         return b;
     }
 
@@ -1408,7 +1452,7 @@ internal partial class Module1 {
 
     internal static unsafe bool IsBstrNull(ATL.CComBSTR* b)
     {
-        return *(int*)b == 0;
+        return *(nint*)b == 0;
     }
 
     internal static unsafe ATL.CComBSTR* AssignBstr(ATL.CComBSTR* b, char* pSrc)
@@ -1443,7 +1487,7 @@ internal partial class Module1 {
 
     internal static unsafe ATL.CComBSTR* ConstructBstr(ATL.CComBSTR* b)
     {
-        *(int*)b = 0;
+        *(nint*)b = 0;
         return b;
     }
 
@@ -2058,7 +2102,7 @@ internal partial class Module1 {
 
     internal static unsafe ATL.ClassFactoryPtr* InitPointer(ATL.ClassFactoryPtr* b)
     {
-        *(int*)b = 0;
+        *(nint*)b = 0;
         return b;
     }
 
@@ -3011,5 +3055,367 @@ internal partial class Module1 {
     internal static unsafe std.TagTypeC* AssignTag(std.TagTypeC* b, std.TagTypeC* other)
     {
         return b;
+    }
+
+    internal static void ThrowAtlError(int hr)
+    {
+        // A failed HRESULT is raised as an exception that carries it, the .NET form of ATL's.
+        throw new COMException(null, hr);
+    }
+
+    internal static void ThrowOutOfRange()
+    {
+        throw new ArgumentOutOfRangeException(null, "invalid string position");
+    }
+
+    internal static unsafe void ThrowOnFailure(hrx* b)
+    {
+        if (*(int*)b < 0)
+        {
+            ThrowAtlError(*(int*)b);
+        }
+    }
+
+    /// <summary>
+    /// Replaces _Nx characters at _Off (fewer where the string ends first) with _Count characters
+    /// from _Ptr, and every other change of a string's contents goes through here. A null _Ptr
+    /// leaves the _Count new characters for the caller to write. An offset past the end throws.
+    /// </summary>
+    internal static unsafe std.BstrString* ReplaceRange(std.BstrString* b, uint _Off, uint _Nx, char* _Ptr, uint _Count)
+    {
+        uint size = (uint)(*(int*)((nint)b + 16));
+        if (size < _Off)
+        {
+            ThrowOutOfRange();
+        }
+        if (_Nx > size - _Off)
+        {
+            _Nx = size - _Off;
+        }
+        if (_Count > MaxStringSize(b) - (size - _Nx))
+        {
+            ThrowAtlError(-2147024882);
+        }
+        char* old = (char*)b;
+        if ((uint)(*(int*)((nint)b + 20)) > 7U)
+        {
+            old = *(char**)b;
+        }
+        // A source inside this string's own buffer is copied out first, since the moves below
+        // may overwrite or free it.
+        if (_Ptr != null && _Ptr >= old && _Ptr <= old + size)
+        {
+            fixed (char* copy = new string(_Ptr, 0, (int)_Count))
+            {
+                return ReplaceRange(b, _Off, _Nx, copy, _Count);
+            }
+        }
+        uint newSize = size - _Nx + _Count;
+        // The inline buffer holds 7 characters and the terminator.
+        uint capacity = (uint)(*(int*)((nint)b + 20));
+        if (capacity < 7U)
+        {
+            capacity = 7U;
+        }
+        char* dest = old;
+        if (newSize > capacity)
+        {
+            // A new buffer holds at least half as much again as the old one.
+            uint grown = capacity + capacity / 2U;
+            capacity = newSize > grown ? newSize : grown;
+            dest = AllocateCapacity(GetStringAllocator(b), &capacity);
+            if (dest == null)
+            {
+                ThrowAtlError(-2147024882);
+            }
+            MoveChars(dest, old, _Off);
+        }
+        MoveChars(dest + _Off + _Count, old + _Off + _Nx, size - _Off - _Nx);
+        if (_Ptr != null)
+        {
+            MoveChars(dest + _Off, _Ptr, _Count);
+        }
+        if (dest != old)
+        {
+            if ((uint)(*(int*)((nint)b + 20)) > 7U)
+            {
+                DeallocateCapacity(GetStringAllocator(b), old, (uint)(*(int*)((nint)b + 20)));
+            }
+            *(char**)b = dest;
+            *(int*)((nint)b + 20) = (int)capacity;
+        }
+        SetStringLength(b, newSize);
+        return b;
+    }
+
+    internal static unsafe std.BstrString* AppendString(std.BstrString* b, char* _Ptr, uint _Count)
+    {
+        return ReplaceRange(b, (uint)(*(int*)((nint)b + 16)), 0U, _Ptr, _Count);
+    }
+
+    internal static unsafe std.BstrString* AppendString(std.BstrString* b, uint _Count, char _Ch)
+    {
+        uint size = (uint)(*(int*)((nint)b + 16));
+        ReplaceRange(b, size, 0U, null, _Count);
+        FillChars(StringCharPointerAt(b, size), _Count, _Ch);
+        return b;
+    }
+
+    internal static unsafe std.BstrString* AppendString(std.BstrString* b, std.BstrString* _Right, uint _Roff, uint _Count)
+    {
+        // The part of _Right from _Roff, at most _Count characters. An offset past its end throws.
+        uint size = (uint)(*(int*)((nint)_Right + 16));
+        if (size < _Roff)
+        {
+            ThrowOutOfRange();
+        }
+        if (_Count > size - _Roff)
+        {
+            _Count = size - _Roff;
+        }
+        return AppendString(b, StringCharPointerAt(_Right, _Roff), _Count);
+    }
+
+    internal static unsafe std.BstrString* EraseStringCore(std.BstrString* b, uint _Off, uint _Count)
+    {
+        return ReplaceRange(b, _Off, _Count, null, 0U);
+    }
+
+    internal static unsafe void PushBackChar(std.BstrString* b, char _Ch)
+    {
+        ReplaceRange(b, (uint)(*(int*)((nint)b + 16)), 0U, &_Ch, 1U);
+    }
+
+    internal static unsafe std.BstrString* AssignChars(std.BstrString* b, char* _Ptr, uint _Count)
+    {
+        return ReplaceRange(b, 0U, uint.MaxValue, _Ptr, _Count);
+    }
+
+    internal static unsafe void AssignStringCore(std.BstrString* b, std.BstrString* _Right)
+    {
+        AssignChars(b, StringCharPointerAt(_Right, 0U), (uint)(*(int*)((nint)_Right + 16)));
+    }
+
+    internal static unsafe uint FindString(std.BstrString* b, std.BstrString* _Right, uint _Off)
+    {
+        return FindChars(StringCharPointerAt(b, 0U), (uint)(*(int*)((nint)b + 16)), _Off, StringCharPointerAt(_Right, 0U), (uint)(*(int*)((nint)_Right + 16)));
+    }
+
+    /// <summary>
+    /// Returns the last match that starts at or before _Off, or uint.MaxValue if none. An empty
+    /// needle matches at _Off, or at the end when _Off is past it.
+    /// </summary>
+    internal static unsafe uint FindLastString(std.BstrString* b, std.BstrString* _Right, uint _Off)
+    {
+        uint size = (uint)(*(int*)((nint)b + 16));
+        uint count = (uint)(*(int*)((nint)_Right + 16));
+        if (count > size)
+        {
+            return uint.MaxValue;
+        }
+        uint position = size - count;
+        if (_Off < position)
+        {
+            position = _Off;
+        }
+        char* text = StringCharPointerAt(b, 0U);
+        char* needle = StringCharPointerAt(_Right, 0U);
+        for (;;)
+        {
+            if (CompareChars(text + position, needle, count) == 0)
+            {
+                return position;
+            }
+            if (position == 0U)
+            {
+                return uint.MaxValue;
+            }
+            position -= 1U;
+        }
+    }
+
+    /// <summary>
+    /// Compares code units up to the shorter length, as CompareChars does; a string that is a
+    /// prefix of the other comes first. Returns -1, 0 or 1.
+    /// </summary>
+    internal static unsafe int CompareStrings(std.BstrString* b, std.BstrString* _Right)
+    {
+        uint size = (uint)(*(int*)((nint)b + 16));
+        uint rightSize = (uint)(*(int*)((nint)_Right + 16));
+        int order = CompareChars(StringCharPointerAt(b, 0U), StringCharPointerAt(_Right, 0U), size < rightSize ? size : rightSize);
+        if (order != 0)
+        {
+            return order;
+        }
+        return size < rightSize ? -1 : (size > rightSize ? 1 : 0);
+    }
+
+    internal static unsafe char FirstChar(NativeStrings.StringCore* b)
+    {
+        // For an empty string this reads the terminator, so the result is '\0'.
+        return *CoreCharPointerAt(b, 0U);
+    }
+
+    /// <summary>
+    /// Returns the slot that holds the heap buffer, a BSTR from the BstrAllocator, so that a
+    /// writer can read or replace it. An inline string is moved to the heap first.
+    /// </summary>
+    internal static unsafe char** GetBufferAddress(NativeStrings.StringCore* b)
+    {
+        std.BstrString* text = (std.BstrString*)((nint)b + 4);
+        if ((uint)(*(int*)((nint)text + 20)) <= 7U)
+        {
+            uint capacity = 8U;
+            char* buffer = AllocateCapacity(GetStringAllocator(text), &capacity);
+            if (buffer == null)
+            {
+                ThrowAtlError(-2147024882);
+            }
+            MoveChars(buffer, (char*)text, (uint)(*(int*)((nint)text + 16)) + 1U);
+            *(char**)text = buffer;
+            *(int*)((nint)text + 20) = (int)capacity;
+        }
+        return (char**)text;
+    }
+
+    /// <summary>
+    /// Once the slot was handed out, the string takes whatever BSTR the writer left there: its text
+    /// runs to the first null, and its BSTR length is the capacity. A short one moves inline.
+    /// </summary>
+    internal static unsafe void ReleaseWideStringPointer(NativeStrings.StringCore._stringw_ptr* b)
+    {
+        if (*(sbyte*)((nint)b + 4) == 0)
+        {
+            return;
+        }
+        std.BstrString* text = (std.BstrString*)((nint)(*(NativeStrings.StringCore**)b) + 4);
+        char* buffer = *(char**)text;
+        if (buffer == null)
+        {
+            ResetString(text);
+            return;
+        }
+        uint size = WideLength(buffer);
+        uint capacity = SysStringLen(buffer);
+        if (capacity <= 7U)
+        {
+            MoveChars((char*)text, buffer, size + 1U);
+            SysFreeString(buffer);
+            capacity = 7U;
+        }
+        *(int*)((nint)text + 16) = (int)size;
+        *(int*)((nint)text + 20) = (int)capacity;
+    }
+
+    internal static unsafe void DestroyStringCore(NativeStrings.StringCore* b)
+    {
+        // The text, then the cached ANSI and BSTR copies that follow it at +28.
+        TidyString((std.BstrString*)((nint)b + 4));
+        FreeBuffers((NativeStrings._buffs*)((nint)b + 28));
+    }
+
+    // std.BstrText has std.BstrString's layout, so the text helpers share the string ones.
+
+    internal static unsafe int CompareTexts(std.BstrText* b, std.BstrText* _Right)
+    {
+        return CompareStrings((std.BstrString*)b, (std.BstrString*)_Right);
+    }
+
+    internal static unsafe void AppendTextChars(std.BstrText* b, uint _Count, char _Ch)
+    {
+        AppendString((std.BstrString*)b, _Count, _Ch);
+    }
+
+    internal static unsafe void AssignTextChars(std.BstrText* b, char* _Ptr, uint _Count)
+    {
+        AssignChars((std.BstrString*)b, _Ptr, _Count);
+    }
+
+    internal static unsafe void AssignTextStringCore(std.BstrText* b, std.BstrText* _Right)
+    {
+        AssignStringCore((std.BstrString*)b, (std.BstrString*)_Right);
+    }
+
+    internal static unsafe void DestroyTextCore(NativeStrings.TextCore* b)
+    {
+        TidyText((std.BstrText*)((nint)b + 4));
+        FreeBuffers((NativeStrings._buffs*)((nint)b + 28));
+    }
+
+    /// <summary>
+    /// Converts ANSI text in the thread's code page to a new BSTR. A length of -1 means up to the
+    /// terminator, which the BSTR does not count. Returns null when nothing could be converted.
+    /// </summary>
+    internal static unsafe char* A2WBSTR(sbyte* lp, int nLen)
+    {
+        if (lp == null)
+        {
+            return null;
+        }
+        int length = MultiByteToWideChar(ThreadCodePage(), 0U, lp, nLen, null, 0);
+        if (length <= 0)
+        {
+            return null;
+        }
+        char* bstr = SysAllocStringLen(null, (uint)(nLen == -1 ? length - 1 : length));
+        if (bstr != null)
+        {
+            MultiByteToWideChar(ThreadCodePage(), 0U, lp, nLen, bstr, length);
+        }
+        return bstr;
+    }
+
+    internal static unsafe bool IsUncPath(NativeBlock* b)
+    {
+        // "\\server\share" form: two leading backslashes.
+        return HasCharAt(b, '\\', 0U) && HasCharAt(b, '\\', 1U);
+    }
+
+    /// <summary>
+    /// Creates an MSXML 6.0 document and loads the file into it synchronously. The document is
+    /// handed out only when it loaded; a parse error gives S_FALSE, any other failure its HRESULT.
+    /// </summary>
+    internal static unsafe int LoadXmlDocument(NativeBlock* sXmlFile, XML.IXMLDOMDocument2** pXmlDoc, EnumXmlVersion eXmlVersion, bool bValidateOnParse)
+    {
+        *pXmlDoc = null;
+        _GUID clsid;
+        int hr;
+        fixed (char* progId = "Msxml2.DOMDocument.6.0")
+        {
+            hr = CLSIDFromProgID(progId, &clsid);
+        }
+        if (hr < 0)
+        {
+            return hr;
+        }
+        Guid iid = XML.IXMLDOMDocument2.IID;
+        XML.IXMLDOMDocument2* doc;
+        // 1 is CLSCTX_INPROC_SERVER.
+        hr = CoCreateInstance(&clsid, null, 1U, (_GUID*)&iid, (void**)&doc);
+        if (hr < 0)
+        {
+            return hr;
+        }
+        // The document's vtable: Release at 2, load at 58, put_async at 63, put_validateOnParse
+        // at 68.
+        void** vtbl = *(void***)doc;
+        ((delegate* unmanaged<XML.IXMLDOMDocument2*, short, int>)vtbl[63])(doc, ToVariantBool(false));
+        ((delegate* unmanaged<XML.IXMLDOMDocument2*, short, int>)vtbl[68])(doc, ToVariantBool(bValidateOnParse));
+        ATL.CComVariant file;
+        ConstructVariant(&file, CharPointerAt(sXmlFile, 0U));
+        short loaded = 0;
+        hr = ((delegate* unmanaged<XML.IXMLDOMDocument2*, tagVARIANT, short*, int>)vtbl[58])(doc, *(tagVARIANT*)&file, &loaded);
+        ReleaseVariant(&file);
+        if (hr == 0 && loaded == 0)
+        {
+            hr = 1;
+        }
+        if (hr != 0)
+        {
+            ((delegate* unmanaged<XML.IXMLDOMDocument2*, uint>)vtbl[2])(doc);
+            return hr;
+        }
+        *pXmlDoc = doc;
+        return 0;
     }
 }

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using Microsoft.Build;
 using Microsoft.Build.Utilities;
 using Microsoft.Build.Framework;
+using System.Globalization;
 using System.IO;
+using System.Resources;
 using System.Runtime.InteropServices;
 
 namespace MinoNex.Tasks
@@ -127,10 +129,167 @@ namespace MinoNex.Tasks
 		protected Int32 m_lErrorCount = 0;
 		protected IsCoCreate.IsCoCreator m_Is = null;
 		protected CTaskBuildEvent* m_pTbe = null;
+		protected static readonly ResourceManager m_rmMessages = new ResourceManager(typeof(MinoNex));
 
 		public MinoNex()
 		{
 			m_pTbe = CTaskBuildEvent.Create(this);
+		}
+
+		public override bool Execute()
+		{
+			ComInit com;
+			Module1.InitializeCom(&com);
+			ATL.BuildPtr build;
+			Module1.InitPointer(&build);
+			try
+			{
+				if (ValidateOptions())
+				{
+					WriteLogHeader();
+					RunBuild(&build);
+				}
+			}
+			catch (COMException e)
+			{
+				Error(122, e.ErrorCode);
+			}
+			finally
+			{
+				// The build object is released before the modules that hold its code are freed.
+				ISWIBuild.IBuild* pBuild = Module1.GetPointer(&build);
+				if (pBuild != null)
+					pBuild->lpVtbl->Release(pBuild);
+				if (m_Is != null)
+					m_Is.Dispose();
+				Module1.UninitializeCom(&com);
+			}
+
+			Msg(123, m_lErrorCount, m_lWarningCount);
+			return m_lErrorCount == 0;
+		}
+
+		/// <summary>
+		/// Creates the build object from IsWiBuild.dll in MinoNexPath, hands it every setting that
+		/// validation prepared, runs the build with this task's event sink and reads back what it
+		/// built. A failed HRESULT from the engine throws (hrx).
+		/// </summary>
+		private void RunBuild(ATL.BuildPtr* build)
+		{
+			Guid clsid = ISWIBuild.IBuild.CLSID;
+			Guid iid = ISWIBuild.IBuild.IID;
+			int hrCreate = m_Is.CreateInstance("IsWiBuild.dll", (_GUID*)&clsid, (_GUID*)&iid, (void**)Module1.GetAddress(build));
+			if (hrCreate < 0)
+			{
+				Error(121, MinoNexPath, hrCreate);
+				return;
+			}
+
+			ISWIBuild.IBuild* pBuild = Module1.GetPointer(build);
+			ISWIBuild.IBuild.Vtbl* v = pBuild->lpVtbl;
+			hrx hr;
+			PutString(pBuild, v->put_ProjectFile, Project);
+			PutString(pBuild, v->put_ProductConfiguration, ProductConfiguration);
+			PutString(pBuild, v->put_ReleaseConfiguration, ReleaseConfiguration);
+			PutString(pBuild, v->put_PatchConfiguration, PatchConfiguration);
+			PutString(pBuild, v->put_BuildName, BuildName);
+			PutString(pBuild, v->put_OutDir, OutDir);
+			PutString(pBuild, v->put_ReleaseFlags, m_strReleaseFlags);
+			foreach (string str in m_vecMergeModulePaths)
+				PutString(pBuild, v->AddMergeModulePath, str);
+			foreach (string str in m_vecPrerequisitePaths)
+				PutString(pBuild, v->AddPrerequisitePath, str);
+			foreach (KeyValuePair<string, string> pair in m_dPreprocessor)
+				PutPair(pBuild, v->AddPreprocessorDefine, pair.Key, pair.Value);
+			foreach (KeyValuePair<string, string> pair in m_dPropertyOverrides)
+				PutPair(pBuild, v->AddPropertyOverride, pair.Key, pair.Value);
+			PutString(pBuild, v->put_BuildType, Build);
+			// Compression and setup.exe are handed over only when they were given, so that the
+			// release keeps its own choice otherwise.
+			if (m_bCompressedOverridden)
+				Module1.InitHResult(&hr, v->put_Compressed(pBuild, Module1.ToVariantBool(m_bCompressed)));
+			if (m_bSetupExeOverridden)
+				Module1.InitHResult(&hr, v->put_SetupExe(pBuild, Module1.ToVariantBool(m_bSetupExe)));
+			PutString(pBuild, v->put_MsiValidators, RunMsiValidatorString);
+			PutString(pBuild, v->put_MsiVersion, MsiVersion);
+			PutString(pBuild, v->put_DotNetFrameworkVersion, DotNetFrameworkVersion);
+			PutString(pBuild, v->put_RegAsm, m_strRegAsm);
+			PutString(pBuild, v->put_InstallUtilLib, m_strInstallUtilLib);
+			PutString(pBuild, v->put_ProductVersion, ProductVersion);
+			Module1.InitHResult(&hr, v->put_RunUpgradeValidation(pBuild, Module1.ToVariantBool(m_bRunUpgradeValidation)));
+			Module1.InitHResult(&hr, v->put_StopOnFirstError(pBuild, Module1.ToVariantBool(m_bStopOnError)));
+			PutString(pBuild, v->put_DigitalCertificatePassword, DigitalCertificatePassword);
+
+			Module1.InitHResult(&hr, v->Build(pBuild, Module1.AsInterface((ISWIBuild.IBuildEvent*)m_pTbe)));
+
+			Disk1Folder = GetString(pBuild, v->get_Disk1Folder);
+			MSIPackageFileName = GetString(pBuild, v->get_MsiPackageFileName);
+			SummaryInfoComments = GetString(pBuild, v->get_SummaryInfoComments);
+		}
+
+		/// <summary>
+		/// Holds a setting in a BSTR for the engine; an unset setting is a null BSTR.
+		/// </summary>
+		private static char* ToBstr(ATL.CComBSTR* bstr, string value)
+		{
+			Module1.ConstructBstr(bstr);
+			fixed (char* p = value)
+				Module1.AssignBstr(bstr, p);
+			return Module1.GetBstr(bstr);
+		}
+
+		private static void PutString(ISWIBuild.IBuild* pBuild, delegate* unmanaged<ISWIBuild.IBuild*, char*, int> put, string value)
+		{
+			ATL.CComBSTR bstr;
+			try
+			{
+				hrx hr;
+				Module1.InitHResult(&hr, put(pBuild, ToBstr(&bstr, value)));
+			}
+			finally
+			{
+				Module1.FreeBstr(&bstr);
+			}
+		}
+
+		private static void PutPair(ISWIBuild.IBuild* pBuild, delegate* unmanaged<ISWIBuild.IBuild*, char*, char*, int> put, string name, string value)
+		{
+			ATL.CComBSTR bstrName;
+			ATL.CComBSTR bstrValue;
+			try
+			{
+				hrx hr;
+				Module1.InitHResult(&hr, put(pBuild, ToBstr(&bstrName, name), ToBstr(&bstrValue, value)));
+			}
+			finally
+			{
+				Module1.FreeBstr(&bstrName);
+				Module1.FreeBstr(&bstrValue);
+			}
+		}
+
+		private static string GetString(ISWIBuild.IBuild* pBuild, delegate* unmanaged<ISWIBuild.IBuild*, char**, int> get)
+		{
+			ATL.CComBSTR bstr;
+			Module1.ConstructBstr(&bstr);
+			try
+			{
+				hrx hr;
+				Module1.InitHResult(&hr, get(pBuild, (char**)&bstr));
+				return Module1.IsBstrNull(&bstr) ? null : new String(Module1.GetBstr(&bstr));
+			}
+			finally
+			{
+				Module1.FreeBstr(&bstr);
+			}
+		}
+
+		/// <summary>
+		/// The message with this id from the table that ships with the task (MinoNex.Tasks.resx).
+		/// </summary>
+		public String LoadStringA(uint message)
+		{
+			return m_rmMessages.GetString(message.ToString(CultureInfo.InvariantCulture));
 		}
 
 		public unsafe void Note(char* message)
@@ -354,7 +513,7 @@ namespace MinoNex.Tasks
 			if (String.IsNullOrEmpty(MinoNexPath))
 			{
 				// try to find MinoNex via registry
-				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\MinoNex\\31.0\\Professional");
+				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey("SOFTWARE\\MinoNex\\31.0\\Professional");
 
 				if (null != key)
 				{
@@ -552,11 +711,12 @@ namespace MinoNex.Tasks
 				string strVar = item.GetMetadata("PathVariable");
 				string strDir = item.ToString();
 
-				// A repeated variable name is warned about here before it is added.
+				// A repeated variable name is warned about here, and the later folder replaces the
+				// earlier one.
 				if (m_dPathVariables.ContainsKey(strVar))
 					Warn(111, strVar, strDir);
 
-				m_dPathVariables.Add(strVar, strDir);
+				m_dPathVariables[strVar] = strDir;
 			}
 
 			return bRet;
@@ -588,11 +748,11 @@ namespace MinoNex.Tasks
 				string strVar = item.GetMetadata("Token");
 				string strValue = item.ToString();
 
-				// A repeated token is warned about here before it is added.
+				// A repeated token is warned about here, and the later value replaces the earlier one.
 				if (m_dPreprocessor.ContainsKey(strVar))
 					Warn(113, strVar, strValue);
 
-				m_dPreprocessor.Add(strVar, strValue);				
+				m_dPreprocessor[strVar] = strValue;				
 			}
 			return bRet;
 		}
@@ -623,11 +783,12 @@ namespace MinoNex.Tasks
 				string strVar = item.GetMetadata("Property");
 				string strValue = item.ToString();
 
-				// A repeated property name is warned about here before it is added.
+				// A repeated property name is warned about here, and the later value replaces the
+				// earlier one.
 				if (m_dPropertyOverrides.ContainsKey(strVar))
 					Warn(146, strVar, strValue);
 
-				m_dPropertyOverrides.Add(strVar, strValue);
+				m_dPropertyOverrides[strVar] = strValue;
 			}
 			return bRet;
 		}
@@ -792,6 +953,19 @@ namespace MinoNex.Tasks
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
+		protected bool ValidateTriceSpecificProperties()
+		{
+			// The .NET utilities are optional, but a folder that is given must hold both of them.
+			if (!ValidateDotNetPath())
+			{
+				Error(144, DotNetUtilPath);
+				return false;
+			}
+
+			return true;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
 		protected bool VerifyMinoNexPath(string strPath)
 		{
 			// Every candidate folder is noted, so verbose logs show each place that was searched.
@@ -830,6 +1004,18 @@ namespace MinoNex.Tasks
 		}
 
 		#region IDisposable Members
+
+		/// <summary>
+		/// Frees the event sink and its handle to this task; a second call finds nothing to free.
+		/// </summary>
+		protected void ReleaseNativeResources()
+		{
+			if (m_pTbe != null)
+			{
+				CTaskBuildEvent.Delete(m_pTbe);
+				m_pTbe = null;
+			}
+		}
 
 		/// <summary>
 		/// Native resources are released only on an explicit Dispose; a call with false does
