@@ -17,7 +17,7 @@ public class JobTests
         string disk1 = Path.Combine(ws.Out, "Default", "Release1", "DiskImages", "DISK1");
         Assert.Empty(ws.Log.Errors);
         Assert.True(ws.Log.Noted("MinoNex Professional edition build."));
-        Assert.True(ws.Log.Noted("MinoNex build finished: 0 error(s), 0 warning(s)."));
+        Assert.True(ws.Log.Noted("MinoNex finished with 0 error(s) and 0 warning(s)."));
         Assert.Equal("readme", File.ReadAllText(Path.Combine(disk1, "readme.txt")));
         string package = File.ReadAllText(Path.Combine(disk1, "Test App.msi"));
         Assert.Contains("Project=" + ws.ProjectFile + "\n", package);
@@ -99,7 +99,7 @@ public class JobTests
         Assert.True(task.Execute());
         Assert.Equal(new[] { "Path variable <Unknown> is not defined; '<Unknown>\\gone.txt' is left out" }, ws.Log.Warnings);
         Assert.NotNull(ws.Log.ImportanceOf("Copied " + Path.Combine(ws.Files, "readme.txt")));
-        Assert.True(ws.Log.Noted("MinoNex build finished: 0 error(s), 1 warning(s)."));
+        Assert.True(ws.Log.Noted("MinoNex finished with 0 error(s) and 1 warning(s)."));
     }
 
     [Fact]

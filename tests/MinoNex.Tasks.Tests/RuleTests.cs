@@ -148,7 +148,7 @@ public class EngineDiscoveryTests
 
         Assert.False(task.Execute());
         Assert.Equal(new[] { $"The MinoNex build engine could not be created from '{ws.Files}' (HRESULT 0x8007007E)." }, ws.Log.Errors);
-        Assert.True(ws.Log.Noted("MinoNex build finished: 1 error(s), 0 warning(s)."));
+        Assert.True(ws.Log.Noted("MinoNex finished with 1 error(s) and 0 warning(s)."));
     }
 
     [Theory]
@@ -266,7 +266,7 @@ public class CallbackTests
             $"Release 'Missing' is not defined in '{ws.ProjectFile}'",
             "The MinoNex build engine failed (HRESULT 0x80004005).",
         }, ws.Log.Errors);
-        Assert.True(ws.Log.Noted("MinoNex build finished: 2 error(s), 0 warning(s)."));
+        Assert.True(ws.Log.Noted("MinoNex finished with 2 error(s) and 0 warning(s)."));
         Assert.Null(task.Disk1Folder);
     }
 }
