@@ -513,7 +513,7 @@ namespace MinoNex.Tasks
 			if (String.IsNullOrEmpty(MinoNexPath))
 			{
 				// try to find MinoNex via registry
-				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey("SOFTWARE\\MinoNex\\31.0\\Professional");
+				using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey("SOFTWARE\\MinoNex\\31.0\\Professional");
 
 				if (null != key)
 				{
@@ -877,6 +877,14 @@ namespace MinoNex.Tasks
 				if (m_dProjectOutputGroups.ContainsKey(strProject))
 				{
 					projOutputs = m_dProjectOutputGroups[strProject];
+					// A project staged earlier without an output group is used for redirection
+					// only, so an item that stages it again with a group is rejected.
+					if (null == projOutputs)
+					{
+						bRet = false;
+						Error(115, item, strProject, "OutputGroup");
+						continue;
+					}
 				}
 				else
 				{
