@@ -4,12 +4,12 @@ using IsCoCreate;
 namespace MinoNex.Tasks.Tests;
 
 /// <summary>
-/// One test a job of JOBS.md, each through the task as MSBuild runs it, with the engine stand-in.
+/// One test for each job of the task, run as MSBuild runs it, with the engine stand-in.
 /// </summary>
 public class JobTests
 {
     [Fact]
-    public void J1_J10_BuildsAReleaseAndFreesItsSinkOnDispose()
+    public void BuildsAReleaseAndFreesItsSinkOnDispose()
     {
         using var ws = new Workspace();
         WeakReference task = BuildAndDispose(ws);
@@ -43,7 +43,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_BuildsAPatchConfiguration()
+    public void BuildsAPatchConfiguration()
     {
         using var ws = new Workspace();
         var task = ws.NewTask();
@@ -56,7 +56,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_AcceptsTheGivenEngineFolder()
+    public void AcceptsTheGivenEngineFolder()
     {
         using var ws = new Workspace();
         var task = ws.NewTask();
@@ -67,7 +67,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_ReportsEveryBadSettingAtOnceAndDoesNotBuild()
+    public void ReportsEveryBadSettingAtOnceAndDoesNotBuild()
     {
         using var ws = new Workspace();
         var task = ws.NewTask();
@@ -91,7 +91,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_EngineEventsReachTheLog()
+    public void EngineEventsReachTheLog()
     {
         using var ws = new Workspace("File=<Unknown>\\gone.txt");
         var task = ws.NewTask();
@@ -103,7 +103,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_ProjectOutputsReachTheRelease()
+    public void ProjectOutputsReachTheRelease()
     {
         using var ws = new Workspace("Output=Lib;Primary output");
         var task = ws.NewTask();
@@ -117,7 +117,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_PathVariablesReachTheEngine()
+    public void PathVariablesReachTheEngine()
     {
         using var ws = new Workspace("File=<Other>\\other.txt");
         var task = ws.NewTask();
@@ -131,7 +131,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J8_EveryOtherSettingReachesTheEngine()
+    public void EveryOtherSettingReachesTheEngine()
     {
         using var ws = new Workspace();
         var task = ws.NewTask();
@@ -174,7 +174,7 @@ public class JobTests
     }
 
     [Fact]
-    public unsafe void J9_CreatesEngineObjectsFromTheBaseFolderAndFreesTheModules()
+    public unsafe void CreatesEngineObjectsFromTheBaseFolderAndFreesTheModules()
     {
         var creator = new ModuleCount(Workspace.EngineDir);
         Guid clsid = new Guid("b2115f4c-a6d3-425a-b2c6-b06d122ac8b0");
