@@ -111,8 +111,8 @@ namespace MinoNex.Tasks
 		[Output]
 		public string SummaryInfoComments { get { return m_strSummaryInfoComments; } set { m_strSummaryInfoComments = value; } }
 
-		protected String m_strstrDigCertPassword = null;
-		public string DigitalCertificatePassword { get { return m_strstrDigCertPassword; } set { m_strstrDigCertPassword = value; } }
+		protected String m_strDigCertPassword = null;
+		public string DigitalCertificatePassword { get { return m_strDigCertPassword; } set { m_strDigCertPassword = value; } }
 
 		protected string m_strRegAsm = null;
 		protected string m_strInstallUtilLib = null;
@@ -401,7 +401,7 @@ namespace MinoNex.Tasks
 			//if the caller gives us an empty path return all the pathvariable keys in a comma-separated format
 			if (String.IsNullOrEmpty(strPathVariable))
 			{
-				return String.Join(",", ((new List<string>(m_dPathVariables.Keys)).ToArray()));
+				return String.Join(",", m_dPathVariables.Keys);
 			}
 
 			//ok they call we they want a particular one
@@ -425,7 +425,7 @@ namespace MinoNex.Tasks
 					validators.Add(arg.ToString());
 				}
 
-				return String.Join(";", validators.ToArray());
+				return String.Join(";", validators);
 			}
 		}
 
@@ -933,7 +933,7 @@ namespace MinoNex.Tasks
 			//make sure the validator exist, runt time will verify the resource is actually present in the build
 			foreach (ITaskItem item in RunMsiValidator)
 			{
-				if (!File.Exists((item.ToString())))
+				if (!File.Exists(item.ToString()))
 				{
 					// The first missing validator ends the check, so later ones are not looked at.
 					return false;
