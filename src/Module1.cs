@@ -414,9 +414,9 @@ internal partial class Module1 {
             return -2147467261;
         }
         TaskRef* task = (TaskRef*)((nint)b + 16);
-        string text = new string(sGroup);
-        string text2 = new string(sProject);
-        List<ITaskItem> list = ResolveMinoNex(task).ResolveProjectOutputGroup(text2, text);
+        string group = new string(sGroup);
+        string project = new string(sProject);
+        List<ITaskItem> list = ResolveMinoNex(task).ResolveProjectOutputGroup(project, group);
         // A null list means the project or group could not be resolved. That maps to E_INVALIDARG,
         // and *plCount is left untouched.
         if (null == list)
@@ -427,12 +427,7 @@ internal partial class Module1 {
         // empty group still succeeds with a count of 0.
         if (list.Count > 0)
         {
-            object[] array = new object[2];
-            string text3 = new string(sProject);
-            array[0] = text3;
-            string text4 = new string(sGroup);
-            array[1] = text4;
-            ResolveMinoNex(task).Note(142, array);
+            ResolveMinoNex(task).Note(142, project, group);
         }
         *plCount = list.Count;
         return 0;
@@ -498,8 +493,8 @@ internal partial class Module1 {
         nint top = (nint)b - *(nint*)(*(nint*)b - sizeof(nint));
         void* result = null;
         Guid iid = IUnknown.IID;
-        Guid iid2 = ISWIBuild.IBuildEvent.IID;
-        if (IsEqualGUID(riid, (_GUID*)&iid) != 0 || IsEqualGUID(riid, (_GUID*)&iid2) != 0)
+        Guid iidEvent = ISWIBuild.IBuildEvent.IID;
+        if (IsEqualGUID(riid, (_GUID*)&iid) != 0 || IsEqualGUID(riid, (_GUID*)&iidEvent) != 0)
         {
             result = AsInterface((ISWIBuild.IBuildEvent*)top);
         }
@@ -731,8 +726,7 @@ internal partial class Module1 {
 
     internal static unsafe TaskRef* AllocMinoNexHandle(TaskRef* b, MinoNex.Tasks.MinoNex t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(t);
-        *(nint*)b = intPtr;
+        *(nint*)b = (IntPtr)GCHandle.Alloc(t);
         return b;
     }
 
@@ -865,12 +859,12 @@ internal partial class Module1 {
     internal static unsafe NativeStrings.StringCore* AppendCore(NativeStrings.StringCore* b, NativeStrings.StringCore* _X)
     {
         std.BstrString* text = (std.BstrString*)((nint)_X + 4);
-        char* ptr2 = (char*)text;
+        char* ptr = (char*)text;
         if ((uint)(*(int*)((nint)text + 20)) > 7U)
         {
-            ptr2 = *(char**)text;
+            ptr = *(char**)text;
         }
-        AppendString((std.BstrString*)((nint)b + 4), ptr2, (uint)(*(int*)((nint)text + 16)));
+        AppendString((std.BstrString*)((nint)b + 4), ptr, (uint)(*(int*)((nint)text + 16)));
         return b;
     }
 
@@ -939,22 +933,22 @@ internal partial class Module1 {
     {
         if (0U < _Count)
         {
-            char* ptr = _First1;
-            char* ptr2 = _First2;
+            char* left = _First1;
+            char* right = _First2;
             uint remaining = _Count;
             do
             {
-                if (*(ushort*)ptr != *(ushort*)ptr2)
+                if (*(ushort*)left != *(ushort*)right)
                 {
                     int order = -1;
-                    if (*(ushort*)ptr >= *(ushort*)ptr2)
+                    if (*(ushort*)left >= *(ushort*)right)
                     {
                         order = -order;
                     }
                     return order;
                 }
-                ptr++;
-                ptr2++;
+                left++;
+                right++;
                 remaining -= 1U;
             }
             while (0U < remaining);
@@ -1158,9 +1152,9 @@ internal partial class Module1 {
 
     internal static unsafe void SwapSizes(uint* _Left, uint* _Right)
     {
-        uint num = (uint)(*(int*)_Left);
-        *(int*)_Left = *(int*)_Right;
-        *(int*)_Right = (int)num;
+        uint size = *_Left;
+        *_Left = *_Right;
+        *_Right = size;
     }
 
     internal static unsafe void AssignIfDifferent(std.BstrString* b, std.BstrString* _Right)
@@ -1194,7 +1188,7 @@ internal partial class Module1 {
     internal static unsafe void DeleteChars(std.CharDeleter* b, sbyte* _Ptr)
     {
         // The size argument 1 is the element size for char buffers, and 2 for wide buffers below.
-        delete((void*)_Ptr, 1U);
+        delete(_Ptr, 1U);
     }
 
     internal static unsafe std.CharDeleter* GetCharDeleter(std.CharBufferPair* b)
@@ -1235,7 +1229,7 @@ internal partial class Module1 {
 
     internal static unsafe void DeleteWideChars(std.WideDeleter* b, char* _Ptr)
     {
-        delete((void*)_Ptr, 2U);
+        delete(_Ptr, 2U);
     }
 
     internal static unsafe std.WideDeleter* GetWideDeleter(std.WideBufferPair* b)
@@ -1333,15 +1327,15 @@ internal partial class Module1 {
             default:
             {
                 uint length = (uint)(*(int*)((nint)b + 20));
-                std.BstrString* text2 = (std.BstrString*)((nint)b + 4);
-                char* ptr2 = (char*)text2;
-                if ((uint)(*(int*)((nint)text2 + 20)) > 7U)
+                std.BstrString* text = (std.BstrString*)((nint)b + 4);
+                char* ptr = (char*)text;
+                if ((uint)(*(int*)((nint)text + 20)) > 7U)
                 {
-                    ptr2 = *(char**)text2;
+                    ptr = *(char**)text;
                 }
                 // length + 1 includes the terminator, so the ANSI output is null-terminated and
                 // the returned count includes it.
-                return (uint)WideCharToMultiByte(nCodePage, 0U, ptr2, (int)length + 1, pszBuffer, nbBufferSize, null, null);
+                return (uint)WideCharToMultiByte(nCodePage, 0U, ptr, (int)length + 1, pszBuffer, nbBufferSize, null, null);
             }
         }
     }
@@ -1582,8 +1576,7 @@ internal partial class Module1 {
 
     internal static unsafe char* AllocateCount(NativeStrings.BstrAllocator* _Al, uint* _Count)
     {
-        uint count = *_Count;
-        return SysAllocStringLen(null, count);
+        return SysAllocStringLen(null, *_Count);
     }
 
     /// <summary>
@@ -1592,11 +1585,10 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe char* AllocateCapacity(NativeStrings.BstrAllocator* _Al, uint* _Capacity)
     {
-        *(int*)_Capacity = *(int*)_Capacity + 1;
+        *_Capacity += 1;
         // The allocation uses the enlarged count. The decrement below restores the caller's value.
-        uint capacity = *_Capacity;
-        char* result = SysAllocStringLen(null, capacity);
-        *(int*)_Capacity = *(int*)_Capacity + -1;
+        char* result = SysAllocStringLen(null, *_Capacity);
+        *_Capacity -= 1;
         return result;
     }
 
@@ -1854,13 +1846,12 @@ internal partial class Module1 {
     internal static unsafe CComBool* SetComBool(CComBool* h, bool b)
     {
         // VARIANT_BOOL convention: true is -1 (all bits set) and false is 0, which ~(-1) produces.
-        int num = -1;
+        int value = -1;
         if (!b)
         {
-            num = ~num;
+            value = ~value;
         }
-        short num2 = (short)num;
-        *(short*)h = num2;
+        *(short*)h = (short)value;
         return h;
     }
 
@@ -1882,12 +1873,12 @@ internal partial class Module1 {
 
     internal static short ToVariantBool(bool b)
     {
-        int num = -1;
+        int value = -1;
         if (!b)
         {
-            num = ~num;
+            value = ~value;
         }
-        return (short)num;
+        return (short)value;
     }
 
     internal static unsafe int LoadXmlFile(NativeBlock* sXmlFile, XML.IXMLDOMDocument2** pXmlDoc, bool bValidateOnParse)
@@ -2012,12 +2003,12 @@ internal partial class Module1 {
                 do
                 {
                     uint searchLength = (uint)(*(int*)((nint)_X + 20));
-                    char* ptr4 = (char*)replacement;
+                    char* ptr = (char*)replacement;
                     if ((uint)(*(int*)((nint)replacement + 20)) > 7U)
                     {
-                        ptr4 = *(char**)replacement;
+                        ptr = *(char**)replacement;
                     }
-                    ReplaceRange((std.BstrString*)((nint)b + 4), position, searchLength, ptr4, (uint)(*(int*)((nint)replacement + 16)));
+                    ReplaceRange((std.BstrString*)((nint)b + 4), position, searchLength, ptr, (uint)(*(int*)((nint)replacement + 16)));
                     uint replacementLength = (uint)(*(int*)((nint)_Y + 20));
                     // The search resumes just past the inserted text, so a replacement that
                     // contains the pattern is not expanded again. For example, replacing "a" with
@@ -2188,24 +2179,24 @@ internal partial class Module1 {
     internal static unsafe NativeStrings.StringCore* ReplaceWith(NativeStrings.StringCore* b, uint _P0, uint _N0, NativeStrings.StringCore* _X)
     {
         std.BstrString* text = (std.BstrString*)((nint)_X + 4);
-        char* ptr2 = (char*)text;
+        char* ptr = (char*)text;
         if ((uint)(*(int*)((nint)text + 20)) > 7U)
         {
-            ptr2 = *(char**)text;
+            ptr = *(char**)text;
         }
-        ReplaceRange((std.BstrString*)((nint)b + 4), _P0, _N0, ptr2, (uint)(*(int*)((nint)text + 16)));
+        ReplaceRange((std.BstrString*)((nint)b + 4), _P0, _N0, ptr, (uint)(*(int*)((nint)text + 16)));
         return b;
     }
 
     internal static unsafe NativeStrings.StringCore* AppendWith(NativeStrings.StringCore* b, NativeStrings.StringCore* _X)
     {
         std.BstrString* text = (std.BstrString*)((nint)_X + 4);
-        char* ptr2 = (char*)text;
+        char* ptr = (char*)text;
         if ((uint)(*(int*)((nint)text + 20)) > 7U)
         {
-            ptr2 = *(char**)text;
+            ptr = *(char**)text;
         }
-        AppendString((std.BstrString*)((nint)b + 4), ptr2, (uint)(*(int*)((nint)text + 16)));
+        AppendString((std.BstrString*)((nint)b + 4), ptr, (uint)(*(int*)((nint)text + 16)));
         return b;
     }
 
@@ -2223,13 +2214,13 @@ internal partial class Module1 {
                     return (uint)(*(int*)((nint)b + 20) * 2 + 2);
                 }
                 std.BstrText* text = (std.BstrText*)((nint)b + 4);
-                char* ptr2 = (char*)text;
+                char* ptr = (char*)text;
                 if ((uint)(*(int*)((nint)text + 20)) > 7U)
                 {
-                    ptr2 = *(char**)text;
+                    ptr = *(char**)text;
                 }
                 uint count = (uint)nbBufferSize >> 1;
-                wcsncpy_s((char*)pszBuffer, count, ptr2, count);
+                wcsncpy_s((char*)pszBuffer, count, ptr, count);
                 if (nCodePage == 1201U)
                 {
                     // Swaps to big-endian for code page 1201.
@@ -2240,13 +2231,13 @@ internal partial class Module1 {
             default:
             {
                 uint length = (uint)(*(int*)((nint)b + 20));
-                std.BstrText* text2 = (std.BstrText*)((nint)b + 4);
-                char* ptr3 = (char*)text2;
-                if ((uint)(*(int*)((nint)text2 + 20)) > 7U)
+                std.BstrText* text = (std.BstrText*)((nint)b + 4);
+                char* ptr = (char*)text;
+                if ((uint)(*(int*)((nint)text + 20)) > 7U)
                 {
-                    ptr3 = *(char**)text2;
+                    ptr = *(char**)text;
                 }
-                return (uint)WideCharToMultiByte(nCodePage, 0U, ptr3, (int)length + 1, pszBuffer, nbBufferSize, null, null);
+                return (uint)WideCharToMultiByte(nCodePage, 0U, ptr, (int)length + 1, pszBuffer, nbBufferSize, null, null);
             }
         }
     }
@@ -2510,10 +2501,9 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe char* AllocateTextCapacity(NativeStrings.BstrAllocator* _Al, uint* _Capacity)
     {
-        *(int*)_Capacity = *(int*)_Capacity + 1;
-        uint capacity = *_Capacity;
-        char* result = SysAllocStringLen(null, capacity);
-        *(int*)_Capacity = *(int*)_Capacity + -1;
+        *_Capacity += 1;
+        char* result = SysAllocStringLen(null, *_Capacity);
+        *_Capacity -= 1;
         return result;
     }
 
