@@ -1360,7 +1360,7 @@ internal partial class Module1 {
         // The text is converted again on every call, so the buffer always reflects the current
         // contents. The returned pointer is owned by the block and is invalidated by the next call
         // or by destruction.
-        ConvertToCodePage(b, *buffer, *(int*)((nint)b + 32), 3U);
+        ConvertToCodePage(b, *buffer, *(int*)((nint)b + 32), ThreadCodePage());
         return *buffer;
     }
 
@@ -2142,7 +2142,7 @@ internal partial class Module1 {
         }
         // Text counterpart of GetAnsiBuffer. It uses the same 64-byte rounding and cached buffer
         // at offsets 28 and 32.
-        ConvertTextToCodePage(b, *buffer, *(int*)((nint)b + 32), 3U);
+        ConvertTextToCodePage(b, *buffer, *(int*)((nint)b + 32), ThreadCodePage());
         return *buffer;
     }
 
@@ -2670,21 +2670,10 @@ internal partial class Module1 {
     internal static unsafe int InitCriticalSection(ATL.CComCriticalSection* b)
     {
         int result = 0;
-        // A zero return means failure. The thread's last error is converted to an HRESULT in the
-        // same way as HRESULT_FROM_WIN32.
+        // A zero return means failure. The thread's last error is converted to an HRESULT.
         if (InitializeCriticalSectionEx((_RTL_CRITICAL_SECTION*)b, 0U, 0U) == 0)
         {
-            uint error = GetLastError();
-            uint hr;
-            if ((int)error <= 0)
-            {
-                hr = error;
-            }
-            else
-            {
-                hr = error & 65535U | 2147942400U;
-            }
-            result = (int)hr;
+            result = HRESULT_FROM_WIN32(GetLastError());
         }
         return result;
     }
