@@ -823,7 +823,7 @@ internal partial class Module1 {
     {
         // For an empty string this reads index 0, which is the terminator, so the result is '\0'
         // rather than an out-of-range read.
-        uint length = (uint)(*(int*)((nint)b + 20));
+        uint length = *(uint*)((nint)b + 20);
         uint index;
         if (length != 0U)
         {
@@ -838,11 +838,11 @@ internal partial class Module1 {
         // Small-buffer layout: a capacity field (offset 20) above 7 means the characters live in a
         // heap buffer whose pointer is stored at offset 0. Otherwise up to 7 characters plus a
         // terminator are stored inline. The same test recurs throughout this file.
-        if ((uint)(*(int*)((nint)text + 20)) > 7U)
+        if (*(uint*)((nint)text + 20) > 7U)
         {
             result = *(char**)text;
         }
-        return *(char*)((int)(index * 2U) + (nint)result);
+        return result[index];
     }
 
     internal static unsafe uint FindLast(NativeStrings.StringCore* b, NativeStrings.StringCore* _X, uint _P)
@@ -860,17 +860,17 @@ internal partial class Module1 {
     {
         std.BstrString* text = (std.BstrString*)((nint)_X + 4);
         char* ptr = (char*)text;
-        if ((uint)(*(int*)((nint)text + 20)) > 7U)
+        if (*(uint*)((nint)text + 20) > 7U)
         {
             ptr = *(char**)text;
         }
-        AppendString((std.BstrString*)((nint)b + 4), ptr, (uint)(*(int*)((nint)text + 16)));
+        AppendString((std.BstrString*)((nint)b + 4), ptr, *(uint*)((nint)text + 16));
         return b;
     }
 
     internal static unsafe bool EndsWithChar(NativeBlock* b, char ch)
     {
-        uint length = (uint)(*(int*)((nint)b + 20));
+        uint length = *(uint*)((nint)b + 20);
         // For an empty string, length - 1 wraps to uint.MaxValue. HasCharAt rejects that position,
         // so the result is false.
         return HasCharAt(b, ch, length - 1U);
@@ -878,17 +878,17 @@ internal partial class Module1 {
 
     internal static unsafe bool HasCharAt(NativeBlock* b, char ch, uint nPosition)
     {
-        uint length = (uint)(*(int*)((nint)b + 20));
+        uint length = *(uint*)((nint)b + 20);
         // Positions at or past the length are never read, which also covers the empty string.
         if (length != 0U && nPosition < length)
         {
             std.BstrString* text = (std.BstrString*)((nint)b + 4);
             char* ptr = (char*)text;
-            if ((uint)(*(int*)((nint)text + 20)) > 7U)
+            if (*(uint*)((nint)text + 20) > 7U)
             {
                 ptr = *(char**)text;
             }
-            return *(char*)((int)(nPosition * 2U) + (nint)ptr) == ch;
+            return ptr[nPosition] == ch;
         }
         return false;
     }
@@ -896,11 +896,11 @@ internal partial class Module1 {
     internal static unsafe std.BstrString* AppendString(std.BstrString* b, std.BstrString* _Right)
     {
         char* ptr = (char*)_Right;
-        if ((uint)(*(int*)((nint)_Right + 20)) > 7U)
+        if (*(uint*)((nint)_Right + 20) > 7U)
         {
             ptr = *(char**)_Right;
         }
-        return AppendString(b, ptr, (uint)(*(int*)((nint)_Right + 16)));
+        return AppendString(b, ptr, *(uint*)((nint)_Right + 16));
     }
 
     internal static unsafe std.BstrString* AppendAssign(std.BstrString* b, char _Ch)
@@ -913,11 +913,11 @@ internal partial class Module1 {
     {
         std.BstrString* text = (std.BstrString*)((nint)b + 4);
         char* ptr = (char*)text;
-        if ((uint)(*(int*)((nint)text + 20)) > 7U)
+        if (*(uint*)((nint)text + 20) > 7U)
         {
             ptr = *(char**)text;
         }
-        return (char*)((int)(_P0 * 2U) + (nint)ptr);
+        return ptr + _P0;
     }
 
     internal static bool CharsEqual(char _Left, char _Right)
@@ -960,21 +960,21 @@ internal partial class Module1 {
     {
         std.BstrString* text = (std.BstrString*)((nint)b + 4);
         char* ptr = (char*)text;
-        if ((uint)(*(int*)((nint)text + 20)) > 7U)
+        if (*(uint*)((nint)text + 20) > 7U)
         {
             ptr = *(char**)text;
         }
-        return (char*)((int)(_P0 * 2U) + (nint)ptr);
+        return ptr + _P0;
     }
 
     internal static unsafe char* StringCharPointerAt(std.BstrString* b, uint _Off)
     {
         char* ptr = (char*)b;
-        if ((uint)(*(int*)((nint)b + 20)) > 7U)
+        if (*(uint*)((nint)b + 20) > 7U)
         {
             ptr = *(char**)b;
         }
-        return (char*)((int)(_Off * 2U) + (nint)ptr);
+        return ptr + _Off;
     }
 
     internal static unsafe int wmemcmp(char* _S1, char* _S2, uint _N)
@@ -1255,7 +1255,7 @@ internal partial class Module1 {
     {
         // An offset equal to the length is allowed (erasing nothing at the end). Only offsets
         // beyond it throw.
-        if ((uint)(*(int*)((nint)b + 16)) < _Off)
+        if (*(uint*)((nint)b + 16) < _Off)
         {
             ThrowOutOfRange();
         }
@@ -1273,7 +1273,7 @@ internal partial class Module1 {
             *(int*)((nint)b + 36) = 0;
         }
         std.BstrString* text = (std.BstrString*)((nint)b + 4);
-        if ((uint)(*(int*)((nint)text + 16)) < _P0)
+        if (*(uint*)((nint)text + 16) < _P0)
         {
             ThrowOutOfRange();
         }
@@ -1289,7 +1289,7 @@ internal partial class Module1 {
 
     internal static unsafe uint StringLength(std.BstrString* b)
     {
-        return (uint)(*(int*)((nint)b + 16));
+        return *(uint*)((nint)b + 16);
     }
 
     internal static unsafe uint ConvertToCodePage(NativeBlock* b, sbyte* pszBuffer, int nbBufferSize, uint nCodePage)
@@ -1309,7 +1309,7 @@ internal partial class Module1 {
                 }
                 std.BstrString* text = (std.BstrString*)((nint)b + 4);
                 char* ptr = (char*)text;
-                if ((uint)(*(int*)((nint)text + 20)) > 7U)
+                if (*(uint*)((nint)text + 20) > 7U)
                 {
                     ptr = *(char**)text;
                 }
@@ -1326,10 +1326,10 @@ internal partial class Module1 {
             }
             default:
             {
-                uint length = (uint)(*(int*)((nint)b + 20));
+                uint length = *(uint*)((nint)b + 20);
                 std.BstrString* text = (std.BstrString*)((nint)b + 4);
                 char* ptr = (char*)text;
-                if ((uint)(*(int*)((nint)text + 20)) > 7U)
+                if (*(uint*)((nint)text + 20) > 7U)
                 {
                     ptr = *(char**)text;
                 }
@@ -1347,7 +1347,7 @@ internal partial class Module1 {
         uint needed = (uint)(*(int*)((nint)b + 20) * 2 + 2);
         // The cached ANSI buffer (pointer at offset 28, size at 32) is reused while it is larger
         // than the worst-case size. It is also rebuilt when it has never been allocated.
-        if (needed >= (uint)(*(int*)((nint)b + 32)) || *buffer == null)
+        if (needed >= *(uint*)((nint)b + 32) || *buffer == null)
         {
             FreeBlock(*buffer);
             // Rounds up to the next multiple of 64 bytes. For example, 40 characters need 82
@@ -1390,11 +1390,11 @@ internal partial class Module1 {
         if (b != _Right)
         {
             char* ptr = (char*)_Right;
-            if ((uint)(*(int*)((nint)_Right + 20)) > 7U)
+            if (*(uint*)((nint)_Right + 20) > 7U)
             {
                 ptr = *(char**)_Right;
             }
-            AssignChars(b, ptr, (uint)(*(int*)((nint)_Right + 16)));
+            AssignChars(b, ptr, *(uint*)((nint)_Right + 16));
         }
         return b;
     }
@@ -1640,7 +1640,7 @@ internal partial class Module1 {
 
     internal static unsafe void CheckOffset(std.StringValue* b, uint _Off)
     {
-        if ((uint)(*(int*)((nint)b + 16)) < _Off)
+        if (*(uint*)((nint)b + 16) < _Off)
         {
             ThrowOutOfRange();
         }
@@ -1709,7 +1709,7 @@ internal partial class Module1 {
 
     internal static unsafe uint StringSize(std.BstrString* b)
     {
-        return (uint)(*(int*)((nint)b + 16));
+        return *(uint*)((nint)b + 16);
     }
 
     internal static unsafe char* PassPointer(char* _Ptr)
@@ -1746,7 +1746,7 @@ internal partial class Module1 {
 
     internal static unsafe bool IsLargeMode(std.StringValue* b)
     {
-        return (uint)(*(int*)((nint)b + 20)) > 7U;
+        return *(uint*)((nint)b + 20) > 7U;
     }
 
     internal static unsafe NativeStrings.BstrAllocator* GetPairAllocatorHidden(std.StringPair* b)
@@ -1786,7 +1786,7 @@ internal partial class Module1 {
     {
         // The heap buffer is freed only in large mode. The string then returns to the empty inline
         // state.
-        if ((uint)(*(int*)((nint)b + 20)) > 7U)
+        if (*(uint*)((nint)b + 20) > 7U)
         {
             SysFreeString(*(char**)b);
         }
@@ -2002,14 +2002,14 @@ internal partial class Module1 {
                 std.BstrString* replacement = (std.BstrString*)((nint)_Y + 4);
                 do
                 {
-                    uint searchLength = (uint)(*(int*)((nint)_X + 20));
+                    uint searchLength = *(uint*)((nint)_X + 20);
                     char* ptr = (char*)replacement;
-                    if ((uint)(*(int*)((nint)replacement + 20)) > 7U)
+                    if (*(uint*)((nint)replacement + 20) > 7U)
                     {
                         ptr = *(char**)replacement;
                     }
-                    ReplaceRange((std.BstrString*)((nint)b + 4), position, searchLength, ptr, (uint)(*(int*)((nint)replacement + 16)));
-                    uint replacementLength = (uint)(*(int*)((nint)_Y + 20));
+                    ReplaceRange((std.BstrString*)((nint)b + 4), position, searchLength, ptr, *(uint*)((nint)replacement + 16));
+                    uint replacementLength = *(uint*)((nint)_Y + 20);
                     // The search resumes just past the inserted text, so a replacement that
                     // contains the pattern is not expanded again. For example, replacing "a" with
                     // "aa" in "aa" gives "aaaa".
@@ -2035,7 +2035,7 @@ internal partial class Module1 {
         {
             return true;
         }
-        uint length = (uint)(*(int*)((nint)b + 20));
+        uint length = *(uint*)((nint)b + 20);
         // Single-character paths are treated as relative.
         if (length < 2U)
         {
@@ -2078,7 +2078,7 @@ internal partial class Module1 {
         *(int*)((nint)b + 8) = 0;
         // This only grows the string, padding with nulls so the caller can write n characters. A
         // longer string is left as it is.
-        if (n > (uint)(*(int*)((nint)pstr + 20)))
+        if (n > *(uint*)((nint)pstr + 20))
         {
             ResizeString((std.BstrString*)((nint)pstr + 4), n, '\0');
         }
@@ -2102,7 +2102,7 @@ internal partial class Module1 {
         *(NativeText**)b = pstr;
         *(sbyte*)((nint)b + 4) = 0;
         *(int*)((nint)b + 8) = 0;
-        if (n > (uint)(*(int*)((nint)pstr + 20)))
+        if (n > *(uint*)((nint)pstr + 20))
         {
             ResizeText((std.BstrText*)((nint)pstr + 4), n, '\0');
         }
@@ -2133,7 +2133,7 @@ internal partial class Module1 {
         sbyte** buffer = (sbyte**)((nint)b + 28);
         // Worst case is two bytes per character plus a terminator.
         uint needed = (uint)(*(int*)((nint)b + 20) * 2 + 2);
-        if (needed >= (uint)(*(int*)((nint)b + 32)) || *buffer == null)
+        if (needed >= *(uint*)((nint)b + 32) || *buffer == null)
         {
             FreeBlock(*buffer);
             uint size = ((needed >> 6) + 1U) * 64U;
@@ -2148,7 +2148,7 @@ internal partial class Module1 {
 
     internal static unsafe void TidyText(std.BstrText* b)
     {
-        if ((uint)(*(int*)((nint)b + 20)) > 7U)
+        if (*(uint*)((nint)b + 20) > 7U)
         {
             SysFreeString(*(char**)b);
         }
@@ -2159,7 +2159,7 @@ internal partial class Module1 {
 
     internal static unsafe uint TextLength(std.BstrText* b)
     {
-        return (uint)(*(int*)((nint)b + 16));
+        return *(uint*)((nint)b + 16);
     }
 
     internal static unsafe std.BstrText* AssignTextString(std.BstrText* b, std.BstrText* _Right)
@@ -2167,11 +2167,11 @@ internal partial class Module1 {
         if (b != _Right)
         {
             char* ptr = (char*)_Right;
-            if ((uint)(*(int*)((nint)_Right + 20)) > 7U)
+            if (*(uint*)((nint)_Right + 20) > 7U)
             {
                 ptr = *(char**)_Right;
             }
-            AssignTextChars(b, ptr, (uint)(*(int*)((nint)_Right + 16)));
+            AssignTextChars(b, ptr, *(uint*)((nint)_Right + 16));
         }
         return b;
     }
@@ -2180,11 +2180,11 @@ internal partial class Module1 {
     {
         std.BstrString* text = (std.BstrString*)((nint)_X + 4);
         char* ptr = (char*)text;
-        if ((uint)(*(int*)((nint)text + 20)) > 7U)
+        if (*(uint*)((nint)text + 20) > 7U)
         {
             ptr = *(char**)text;
         }
-        ReplaceRange((std.BstrString*)((nint)b + 4), _P0, _N0, ptr, (uint)(*(int*)((nint)text + 16)));
+        ReplaceRange((std.BstrString*)((nint)b + 4), _P0, _N0, ptr, *(uint*)((nint)text + 16));
         return b;
     }
 
@@ -2192,11 +2192,11 @@ internal partial class Module1 {
     {
         std.BstrString* text = (std.BstrString*)((nint)_X + 4);
         char* ptr = (char*)text;
-        if ((uint)(*(int*)((nint)text + 20)) > 7U)
+        if (*(uint*)((nint)text + 20) > 7U)
         {
             ptr = *(char**)text;
         }
-        AppendString((std.BstrString*)((nint)b + 4), ptr, (uint)(*(int*)((nint)text + 16)));
+        AppendString((std.BstrString*)((nint)b + 4), ptr, *(uint*)((nint)text + 16));
         return b;
     }
 
@@ -2215,7 +2215,7 @@ internal partial class Module1 {
                 }
                 std.BstrText* text = (std.BstrText*)((nint)b + 4);
                 char* ptr = (char*)text;
-                if ((uint)(*(int*)((nint)text + 20)) > 7U)
+                if (*(uint*)((nint)text + 20) > 7U)
                 {
                     ptr = *(char**)text;
                 }
@@ -2230,10 +2230,10 @@ internal partial class Module1 {
             }
             default:
             {
-                uint length = (uint)(*(int*)((nint)b + 20));
+                uint length = *(uint*)((nint)b + 20);
                 std.BstrText* text = (std.BstrText*)((nint)b + 4);
                 char* ptr = (char*)text;
-                if ((uint)(*(int*)((nint)text + 20)) > 7U)
+                if (*(uint*)((nint)text + 20) > 7U)
                 {
                     ptr = *(char**)text;
                 }
@@ -2269,16 +2269,16 @@ internal partial class Module1 {
     {
         // Shrinking just moves the length and writes a terminator, keeping the capacity. Growing
         // appends copies of _Ch.
-        uint length = (uint)(*(int*)((nint)b + 16));
+        uint length = *(uint*)((nint)b + 16);
         if (_New_size <= length)
         {
             *(int*)((nint)b + 16) = (int)_New_size;
             char* ptr = (char*)b;
-            if ((uint)(*(int*)((nint)b + 20)) > 7U)
+            if (*(uint*)((nint)b + 20) > 7U)
             {
                 ptr = *(char**)b;
             }
-            *(short*)((int)(_New_size * 2U) + (nint)ptr) = 0;
+            ptr[_New_size] = '\0';
         }
         else
         {
@@ -2288,7 +2288,7 @@ internal partial class Module1 {
 
     internal static unsafe uint TextSize(std.BstrText* b)
     {
-        return (uint)(*(int*)((nint)b + 16));
+        return *(uint*)((nint)b + 16);
     }
 
     internal static unsafe void DeallocateTextChars(NativeStrings.BstrAllocator* _Al, char* _Old_ptr, uint _Capacity)
@@ -2298,16 +2298,16 @@ internal partial class Module1 {
 
     internal static unsafe void ResizeString(std.BstrString* b, uint _New_size, char _Ch)
     {
-        uint length = (uint)(*(int*)((nint)b + 16));
+        uint length = *(uint*)((nint)b + 16);
         if (_New_size <= length)
         {
             *(int*)((nint)b + 16) = (int)_New_size;
             char* ptr = (char*)b;
-            if ((uint)(*(int*)((nint)b + 20)) > 7U)
+            if (*(uint*)((nint)b + 20) > 7U)
             {
                 ptr = *(char**)b;
             }
-            *(short*)((int)(_New_size * 2U) + (nint)ptr) = 0;
+            ptr[_New_size] = '\0';
         }
         else
         {
@@ -2318,21 +2318,21 @@ internal partial class Module1 {
     internal static unsafe std.BstrString* ReplaceRange(std.BstrString* b, uint _Off, uint _Nx, std.BstrString* _Right)
     {
         char* ptr = (char*)_Right;
-        if ((uint)(*(int*)((nint)_Right + 20)) > 7U)
+        if (*(uint*)((nint)_Right + 20) > 7U)
         {
             ptr = *(char**)_Right;
         }
-        return ReplaceRange(b, _Off, _Nx, ptr, (uint)(*(int*)((nint)_Right + 16)));
+        return ReplaceRange(b, _Off, _Nx, ptr, *(uint*)((nint)_Right + 16));
     }
 
     internal static unsafe std.BstrString* AppendAssign(std.BstrString* b, std.BstrString* _Right)
     {
         char* ptr = (char*)_Right;
-        if ((uint)(*(int*)((nint)_Right + 20)) > 7U)
+        if (*(uint*)((nint)_Right + 20) > 7U)
         {
             ptr = *(char**)_Right;
         }
-        return AppendString(b, ptr, (uint)(*(int*)((nint)_Right + 16)));
+        return AppendString(b, ptr, *(uint*)((nint)_Right + 16));
     }
 
     /// <summary>
@@ -2342,11 +2342,11 @@ internal partial class Module1 {
     {
         *(int*)((nint)b + 16) = (int)_New_size;
         char* ptr = (char*)b;
-        if ((uint)(*(int*)((nint)b + 20)) > 7U)
+        if (*(uint*)((nint)b + 20) > 7U)
         {
             ptr = *(char**)b;
         }
-        *(short*)((int)(_New_size * 2U) + (nint)ptr) = 0;
+        ptr[_New_size] = '\0';
     }
 
     internal static unsafe void ResetText(std.BstrText* b)
@@ -2364,11 +2364,11 @@ internal partial class Module1 {
     {
         *(int*)((nint)b + 16) = (int)_New_size;
         char* ptr = (char*)b;
-        if ((uint)(*(int*)((nint)b + 20)) > 7U)
+        if (*(uint*)((nint)b + 20) > 7U)
         {
             ptr = *(char**)b;
         }
-        *(short*)((int)(_New_size * 2U) + (nint)ptr) = 0;
+        ptr[_New_size] = '\0';
     }
 
     internal static unsafe int PassXmlResult(char* szServer, EnumXmlVersion eXmlVersion, int hr, XML.IXMLDOMDocument2** ppUnk, EnumXmlVersion* eXmlVersionUsed)
@@ -2380,11 +2380,11 @@ internal partial class Module1 {
     {
         std.BstrString* text = (std.BstrString*)((nint)b + 4);
         char* ptr = (char*)text;
-        if ((uint)(*(int*)((nint)text + 20)) > 7U)
+        if (*(uint*)((nint)text + 20) > 7U)
         {
             ptr = *(char**)text;
         }
-        return (char*)(_P0 * 2 + (nint)ptr);
+        return ptr + _P0;
     }
 
     internal static unsafe bool TextsDiffer(NativeText* _L, NativeText* _R)
@@ -2425,8 +2425,8 @@ internal partial class Module1 {
                 }
                 // end is one past the last position where the needle could still start, so
                 // candidates never run past the haystack.
-                char* end = (char*)((int)(lastStart * 2U) + (nint)_Haystack + 2);
-                char* next = (char*)((int)(_Start_at * 2U) + (nint)_Haystack);
+                char* end = _Haystack + lastStart + 1;
+                char* next = _Haystack + _Start_at;
                 for (;;)
                 {
                     uint remaining = (uint)(end - next);
@@ -2776,7 +2776,7 @@ internal partial class Module1 {
     [SpecialName]
     internal static unsafe ATL.CRegKey* MoveRegKey(ATL.CRegKey* b, ATL.CRegKey* key)
     {
-        uint samWow64 = (uint)(*(int*)((nint)key + 4));
+        uint samWow64 = *(uint*)((nint)key + 4);
         ATL.CAtlTransactionManager* transaction = *(ATL.CAtlTransactionManager**)((nint)key + 8);
         // The key, the WOW64 access flags and the transaction pointer move together, and the
         // source is emptied so it will not close the key.
@@ -3062,7 +3062,7 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe std.BstrString* ReplaceRange(std.BstrString* b, uint _Off, uint _Nx, char* _Ptr, uint _Count)
     {
-        uint size = (uint)(*(int*)((nint)b + 16));
+        uint size = *(uint*)((nint)b + 16);
         if (size < _Off)
         {
             ThrowOutOfRange();
@@ -3076,7 +3076,7 @@ internal partial class Module1 {
             ThrowAtlError(-2147024882);
         }
         char* old = (char*)b;
-        if ((uint)(*(int*)((nint)b + 20)) > 7U)
+        if (*(uint*)((nint)b + 20) > 7U)
         {
             old = *(char**)b;
         }
@@ -3091,7 +3091,7 @@ internal partial class Module1 {
         }
         uint newSize = size - _Nx + _Count;
         // The inline buffer holds 7 characters and the terminator.
-        uint capacity = (uint)(*(int*)((nint)b + 20));
+        uint capacity = *(uint*)((nint)b + 20);
         if (capacity < 7U)
         {
             capacity = 7U;
@@ -3116,9 +3116,9 @@ internal partial class Module1 {
         }
         if (dest != old)
         {
-            if ((uint)(*(int*)((nint)b + 20)) > 7U)
+            if (*(uint*)((nint)b + 20) > 7U)
             {
-                DeallocateCapacity(GetStringAllocator(b), old, (uint)(*(int*)((nint)b + 20)));
+                DeallocateCapacity(GetStringAllocator(b), old, *(uint*)((nint)b + 20));
             }
             *(char**)b = dest;
             *(int*)((nint)b + 20) = (int)capacity;
@@ -3129,12 +3129,12 @@ internal partial class Module1 {
 
     internal static unsafe std.BstrString* AppendString(std.BstrString* b, char* _Ptr, uint _Count)
     {
-        return ReplaceRange(b, (uint)(*(int*)((nint)b + 16)), 0U, _Ptr, _Count);
+        return ReplaceRange(b, *(uint*)((nint)b + 16), 0U, _Ptr, _Count);
     }
 
     internal static unsafe std.BstrString* AppendString(std.BstrString* b, uint _Count, char _Ch)
     {
-        uint size = (uint)(*(int*)((nint)b + 16));
+        uint size = *(uint*)((nint)b + 16);
         ReplaceRange(b, size, 0U, null, _Count);
         FillChars(StringCharPointerAt(b, size), _Count, _Ch);
         return b;
@@ -3143,7 +3143,7 @@ internal partial class Module1 {
     internal static unsafe std.BstrString* AppendString(std.BstrString* b, std.BstrString* _Right, uint _Roff, uint _Count)
     {
         // The part of _Right from _Roff, at most _Count characters. An offset past its end throws.
-        uint size = (uint)(*(int*)((nint)_Right + 16));
+        uint size = *(uint*)((nint)_Right + 16);
         if (size < _Roff)
         {
             ThrowOutOfRange();
@@ -3162,7 +3162,7 @@ internal partial class Module1 {
 
     internal static unsafe void PushBackChar(std.BstrString* b, char _Ch)
     {
-        ReplaceRange(b, (uint)(*(int*)((nint)b + 16)), 0U, &_Ch, 1U);
+        ReplaceRange(b, *(uint*)((nint)b + 16), 0U, &_Ch, 1U);
     }
 
     internal static unsafe std.BstrString* AssignChars(std.BstrString* b, char* _Ptr, uint _Count)
@@ -3172,12 +3172,12 @@ internal partial class Module1 {
 
     internal static unsafe void AssignStringCore(std.BstrString* b, std.BstrString* _Right)
     {
-        AssignChars(b, StringCharPointerAt(_Right, 0U), (uint)(*(int*)((nint)_Right + 16)));
+        AssignChars(b, StringCharPointerAt(_Right, 0U), *(uint*)((nint)_Right + 16));
     }
 
     internal static unsafe uint FindString(std.BstrString* b, std.BstrString* _Right, uint _Off)
     {
-        return FindChars(StringCharPointerAt(b, 0U), (uint)(*(int*)((nint)b + 16)), _Off, StringCharPointerAt(_Right, 0U), (uint)(*(int*)((nint)_Right + 16)));
+        return FindChars(StringCharPointerAt(b, 0U), *(uint*)((nint)b + 16), _Off, StringCharPointerAt(_Right, 0U), *(uint*)((nint)_Right + 16));
     }
 
     /// <summary>
@@ -3186,8 +3186,8 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe uint FindLastString(std.BstrString* b, std.BstrString* _Right, uint _Off)
     {
-        uint size = (uint)(*(int*)((nint)b + 16));
-        uint count = (uint)(*(int*)((nint)_Right + 16));
+        uint size = *(uint*)((nint)b + 16);
+        uint count = *(uint*)((nint)_Right + 16);
         if (count > size)
         {
             return uint.MaxValue;
@@ -3219,8 +3219,8 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe int CompareStrings(std.BstrString* b, std.BstrString* _Right)
     {
-        uint size = (uint)(*(int*)((nint)b + 16));
-        uint rightSize = (uint)(*(int*)((nint)_Right + 16));
+        uint size = *(uint*)((nint)b + 16);
+        uint rightSize = *(uint*)((nint)_Right + 16);
         int order = CompareChars(StringCharPointerAt(b, 0U), StringCharPointerAt(_Right, 0U), size < rightSize ? size : rightSize);
         if (order != 0)
         {
@@ -3242,7 +3242,7 @@ internal partial class Module1 {
     internal static unsafe char** GetBufferAddress(NativeStrings.StringCore* b)
     {
         std.BstrString* text = (std.BstrString*)((nint)b + 4);
-        if ((uint)(*(int*)((nint)text + 20)) <= 7U)
+        if (*(uint*)((nint)text + 20) <= 7U)
         {
             uint capacity = 8U;
             char* buffer = AllocateCapacity(GetStringAllocator(text), &capacity);
@@ -3250,7 +3250,7 @@ internal partial class Module1 {
             {
                 ThrowAtlError(-2147024882);
             }
-            MoveChars(buffer, (char*)text, (uint)(*(int*)((nint)text + 16)) + 1U);
+            MoveChars(buffer, (char*)text, *(uint*)((nint)text + 16) + 1U);
             *(char**)text = buffer;
             *(int*)((nint)text + 20) = (int)capacity;
         }
