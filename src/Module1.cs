@@ -1173,7 +1173,7 @@ internal partial class Module1 {
     /// <summary>
     /// Only the raw pointer is copied. The deleter is stateless and occupies no storage.
     /// </summary>
-    internal static unsafe std.CharBufferPair* InitCharBufferPair(std.CharBufferPair* b, std._Zero_then_variadic_args_t __unnamed000, sbyte** h)
+    internal static unsafe std.CharBufferPair* InitCharBufferPair(std.CharBufferPair* b, std._Zero_then_variadic_args_t tag, sbyte** h)
     {
         *(int*)b = *(int*)h;
         return b;
@@ -1215,7 +1215,7 @@ internal partial class Module1 {
         return _Arg;
     }
 
-    internal static unsafe std.WideBufferPair* InitWideBufferPair(std.WideBufferPair* b, std._Zero_then_variadic_args_t __unnamed000, char** h)
+    internal static unsafe std.WideBufferPair* InitWideBufferPair(std.WideBufferPair* b, std._Zero_then_variadic_args_t tag, char** h)
     {
         *(int*)b = *(int*)h;
         return b;
@@ -1425,7 +1425,7 @@ internal partial class Module1 {
     {
     }
 
-    internal static unsafe void* @new(uint __unnamed000, void* _Where, PlacementUnitA.__clr_placement_new_t __unnamed002)
+    internal static unsafe void* @new(uint _Size, void* _Where, PlacementUnitA.__clr_placement_new_t tag)
     {
         return _Where;
     }
@@ -2538,7 +2538,7 @@ internal partial class Module1 {
     {
     }
 
-    internal static unsafe void* @new(uint __unnamed000, void* _Where, PlacementUnitB.__clr_placement_new_t __unnamed002)
+    internal static unsafe void* @new(uint _Size, void* _Where, PlacementUnitB.__clr_placement_new_t tag)
     {
         return _Where;
     }
@@ -2619,7 +2619,7 @@ internal partial class Module1 {
         return b;
     }
 
-    internal static unsafe void* @new(uint __unnamed000, void* _Where, PlacementUnitC.__clr_placement_new_t __unnamed002)
+    internal static unsafe void* @new(uint _Size, void* _Where, PlacementUnitC.__clr_placement_new_t tag)
     {
         return _Where;
     }

@@ -11,7 +11,7 @@ namespace vc.cppcli.attributes.i
         /// <summary>
         /// The argument is accepted but not stored, so the attribute carries no value at run time.
         /// </summary>
-        public CppInlineNamespaceAttribute(string A_0)
+        public CppInlineNamespaceAttribute(string dottedName)
         {
         }
     }
