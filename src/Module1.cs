@@ -492,9 +492,9 @@ internal partial class Module1 {
         }
         nint top = (nint)b - *(nint*)(*(nint*)b - sizeof(nint));
         void* result = null;
-        Guid iid = IUnknown.IID;
-        Guid iidEvent = ISWIBuild.IBuildEvent.IID;
-        if (IsEqualGUID(riid, (_GUID*)&iid) != 0 || IsEqualGUID(riid, (_GUID*)&iidEvent) != 0)
+        Guid iidUnknown = IUnknown.IID;
+        Guid iid = ISWIBuild.IBuildEvent.IID;
+        if (IsEqualGUID(riid, (_GUID*)&iidUnknown) != 0 || IsEqualGUID(riid, (_GUID*)&iid) != 0)
         {
             result = AsInterface((ISWIBuild.IBuildEvent*)top);
         }
@@ -698,7 +698,7 @@ internal partial class Module1 {
         // The slot holds a GCHandle in one pointer-sized field. Every reader and writer (Resolve,
         // Store, Free, Alloc) uses that width, and the slot must have been filled by
         // AllocMinoNexHandle before any callback arrives.
-        GCHandle handle = (GCHandle)new IntPtr(*(nint*)b);
+        GCHandle handle = (GCHandle)(*(nint*)b);
         return (MinoNex.Tasks.MinoNex)handle.Target;
     }
 
@@ -706,7 +706,7 @@ internal partial class Module1 {
     [DebuggerStepThrough]
     internal static unsafe TaskRef* StoreMinoNex(TaskRef* b, MinoNex.Tasks.MinoNex t)
     {
-        GCHandle handle = (GCHandle)new IntPtr(*(nint*)b);
+        GCHandle handle = (GCHandle)(*(nint*)b);
         // This retargets the existing handle rather than allocating a new one, so the slot value
         // stays the same.
         handle.Target = t;
@@ -717,7 +717,7 @@ internal partial class Module1 {
     [SecurityCritical]
     internal static unsafe void FreeMinoNexHandle(TaskRef* b)
     {
-        GCHandle handle = (GCHandle)new IntPtr(*(nint*)b);
+        GCHandle handle = (GCHandle)(*(nint*)b);
         // The slot is zeroed after freeing so that a second free or resolve sees 0 instead of a
         // released handle.
         handle.Free();
